@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Logging;
+using TSDynamicFoV;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+// The stand-ins keep one static world, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TSDynamicFoV.Tests
+{
+    /// <summary>Runs the plug-in the way the game does: a fresh world, BepInEx's config folder in a temporary folder.</summary>
+    public abstract class PluginHost : IDisposable
+    {
+        protected readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "tsdynamicfov-" + Guid.NewGuid().ToString("N"));
+
+        protected PluginHost()
+        {
+            ResetWorld();
+            ManualLogSource.Lines.Clear();
+            Paths.ConfigPath = ConfigDir;
+        }
+
+        protected string ConfigPath => Path.Combine(ConfigDir, Plugin.PluginGuid + ".cfg");
+
+        /// <summary>BepInEx creates the plug-in's component on its own object, kept across scenes.</summary>
+        protected static Plugin LoadPlugin()
+        {
+            var manager = new GameObject("BepInEx_Manager");
+            Object.DontDestroyOnLoad(manager);
+            return manager.AddComponent<Plugin>();
+        }
+
+        static void ResetWorld()
+        {
+            EngineHost.Reset();
+            GameHost.Reset();
+            PhotonNetwork.Reset();
+        }
+
+        public void Dispose()
+        {
+            ResetWorld();
+            if (Directory.Exists(ConfigDir)) Directory.Delete(ConfigDir, true);
+        }
+    }
+}
