@@ -32,14 +32,18 @@ namespace UnityEngine.SceneManagement
         static Scene New(string name) => new Scene(s_nextHandle++, name);
         public static Scene GetActiveScene() => s_active;
 
-        /// <summary>Host call: unloads the active scene (destroying its objects) and loads and activates a new one.</summary>
-        public static Scene LoadScene(string name)
+        /// <summary>
+        /// Host call: unloads the active scene (destroying its objects), then loads and activates a new one; build creates
+        /// its objects before sceneLoaded is raised, as the engine's scene holds them when it loads.
+        /// </summary>
+        public static Scene LoadScene(string name, Action build = null)
         {
             Scene old = s_active;
             foreach (GameObject go in GameObject.Live.Where(g => g.scene == old && g.transform.parent == null).ToList())
                 Object.DestroyImmediate(go);
             sceneUnloaded?.Invoke(old);
             s_active = New(name);
+            build?.Invoke();
             sceneLoaded?.Invoke(s_active, LoadSceneMode.Single);
             return s_active;
         }
