@@ -432,6 +432,7 @@ namespace UnityEngine
             Resources.Registered.Clear();
             SceneManager.ResetScenes();
             ResetRendering();
+            GUIRunner.Reset();
         }
     }
 
