@@ -33,14 +33,12 @@ namespace Bounce.ManagedCollections
     {
         private T[] _items = new T[8];
         public int Count { get; private set; }
-        public T this[int index] => index < Count ? _items[index] : throw new ArgumentOutOfRangeException(nameof(index));
         public void Add(T item)
         {
             if (Count == _items.Length) Array.Resize(ref _items, Count * 2);
             _items[Count++] = item;
         }
         public bool Contains(T item) => Array.IndexOf(_items, item, 0, Count) >= 0;
-        public void Clear() { Array.Clear(_items, 0, Count); Count = 0; }
         /// <summary>The backing array itself; only the first <paramref name="count"/> items are live.</summary>
         public T[] GetBufferUnsafe(out int count) { count = Count; return _items; }
     }
@@ -50,7 +48,6 @@ namespace Bounce.ManagedCollections
     {
         private readonly Dictionary<TKey, TValue> _map = new Dictionary<TKey, TValue>();
         public TValue this[TKey key] { get => _map[key]; set => _map[key] = value; }
-        public bool Remove(TKey key) => _map.Remove(key);
         public void Clear() => _map.Clear();
         public bool TryGetValue(TKey key, ref TValue value)
         {
@@ -169,10 +166,10 @@ public class BoardPresentation
 
     public BList<ZonePresentation> Zones => _zonePresentations.List;
 
-    /// <summary>Adds the zone if new and announces that it has presented.</summary>
+    /// <summary>Adds the zone if new and announces that it has presented (null: the whole board).</summary>
     public void PresentZone(ZonePresentation zone)
     {
-        if (!_zonePresentations.List.Contains(zone)) _zonePresentations.List.Add(zone);
+        if (zone != null && !_zonePresentations.List.Contains(zone)) _zonePresentations.List.Add(zone);
         OnZoneHasPresented?.Invoke(zone);
     }
 

@@ -9,7 +9,6 @@ namespace Unity.Collections
     public struct NativeArray<T> : IDisposable
     {
         internal T[] Items;
-        public NativeArray(int length, Allocator allocator) { Items = new T[length]; Length = length; }
         internal NativeArray(T[] items, int length) { Items = items; Length = length; }
         public int Length { get; }
         public bool IsCreated => Items != null;
@@ -38,7 +37,6 @@ namespace Unity.Collections
             if (_buffer.Length == _buffer.Items.Length) Array.Resize(ref _buffer.Items, _buffer.Length * 2);
             _buffer.Items[_buffer.Length++] = value;
         }
-        public void Clear() => _buffer.Length = 0;
         /// <summary>A view over the list's current items (shares the storage, like the native one).</summary>
         public NativeArray<T> AsArray() => new NativeArray<T>(_buffer.Items, _buffer.Length);
         public void Dispose() => _buffer = null;
@@ -49,9 +47,7 @@ namespace Unity.Collections
         private Dictionary<TKey, TValue> _map;
         public NativeParallelHashMap(int capacity, Allocator allocator) { _map = new Dictionary<TKey, TValue>(capacity); }
         public bool IsCreated => _map != null;
-        public int Count() => _map.Count;
         public TValue this[TKey key] { get => _map[key]; set => _map[key] = value; }
-        public bool TryAdd(TKey key, TValue value) => _map.TryAdd(key, value);
         public bool TryGetValue(TKey key, out TValue value) => _map.TryGetValue(key, out value);
         public NativeArray<TKey> GetKeyArray(Allocator allocator)
         {

@@ -16,7 +16,6 @@ namespace DataModel
 
     public struct CreatureDataV4
     {
-        public CreatureGuid CreatureId;
         public CreatureStateFlags StateFlags;
         public Range ActiveMorphRange;
         public Range GetRangeForActiveMorph() => ActiveMorphRange;
@@ -108,7 +107,6 @@ public class CreatureManager : SimpleSingletonBehaviour<CreatureManager>
         if (!CreaturePresenter.TryGetAsset(creature, ref asset)) return false;
         data = new CreatureDataV4
         {
-            CreatureId = creature,
             StateFlags = new CreatureStateFlags { ExplicitlyHidden = asset.Hidden },
             ActiveMorphRange = new CreatureDataV4.Range(asset.VisionRange),
         };

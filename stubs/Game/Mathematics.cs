@@ -35,12 +35,6 @@ namespace Unity.Mathematics
             for (int c = 0; c < 4; c++) { Vector4 v = m.GetColumn(c); r[c] = new float4(v.x, v.y, v.z, v.w); }
             return r;
         }
-        public static implicit operator Matrix4x4(float4x4 m)
-        {
-            var r = new Matrix4x4();
-            for (int c = 0; c < 4; c++) r.SetColumn(c, new Vector4(m[c].x, m[c].y, m[c].z, m[c].w));
-            return r;
-        }
     }
 
     public static class math

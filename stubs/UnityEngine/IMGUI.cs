@@ -346,6 +346,19 @@ namespace UnityEngine
             Event.current = null;
         }
 
+        /// <summary>Forgets queued events, layouts, focus and the drawn list (for EngineHost.Reset).</summary>
+        internal static void Reset()
+        {
+            Queue.Clear();
+            Trees.Clear();
+            IdBases.Clear();
+            Names.Clear();
+            EngineHost.Drawn.Clear();
+            PendingFocus = NextName = null;
+            GUIUtility.hotControl = GUIUtility.keyboardControl = 0;
+            GUI.enabled = true;
+        }
+
         static void Invoke(MonoBehaviour b, MethodInfo m, Event e, int idBase)
         {
             Event.current = e;
