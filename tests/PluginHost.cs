@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using BepInEx.Logging;
 using TSDynamicFoV;
@@ -25,6 +27,20 @@ namespace TSDynamicFoV.Tests
         }
 
         protected string ConfigPath => Path.Combine(ConfigDir, Plugin.PluginGuid + ".cfg");
+
+        /// <summary>The saved file as "Section.Key" to value text.</summary>
+        protected Dictionary<string, string> Stored()
+        {
+            var values = new Dictionary<string, string>();
+            string section = "";
+            foreach (var line in File.ReadAllLines(ConfigPath).Select(l => l.Trim()))
+            {
+                if (line.StartsWith("#")) continue;
+                if (line.StartsWith("[")) section = line.Trim('[', ']');
+                else if (line.Contains(" = ")) values[section + "." + line.Substring(0, line.IndexOf(" = "))] = line.Substring(line.IndexOf(" = ") + 3);
+            }
+            return values;
+        }
 
         /// <summary>BepInEx creates the plug-in's component on its own object, kept across scenes.</summary>
         protected static Plugin LoadPlugin()

@@ -28,20 +28,6 @@ namespace TSDynamicFoV.Tests
             File.WriteAllLines(ConfigPath, lines);
         }
 
-        /// <summary>The saved file as "Section.Key" to value text.</summary>
-        Dictionary<string, string> Stored()
-        {
-            var values = new Dictionary<string, string>();
-            string section = "";
-            foreach (var line in File.ReadAllLines(ConfigPath).Select(l => l.Trim()))
-            {
-                if (line.StartsWith("#")) continue;
-                if (line.StartsWith("[")) section = line.Trim('[', ']');
-                else if (line.Contains(" = ")) values[section + "." + line.Substring(0, line.IndexOf(" = "))] = line.Substring(line.IndexOf(" = ") + 3);
-            }
-            return values;
-        }
-
         [Fact]
         public void FreshStartWritesEveryOptionWithItsDefault()
         {
