@@ -62,7 +62,6 @@ namespace Bounce.ManagedCollections
 public abstract class SingletonStateMBehaviour<T, S> : MonoBehaviour where T : SingletonStateMBehaviour<T, S>
 {
     private static T _instance;
-    public static T Instance => _instance != null ? _instance : null;
     public static bool HasInstance => _instance != null;
     protected virtual void Awake() => _instance = (T)this;
     protected virtual void OnDestroy() { if (ReferenceEquals(_instance, this)) _instance = null; }
@@ -214,7 +213,6 @@ public class ViewPointManager : Bounce.Singletons.SimpleSingletonBehaviour<ViewP
 public static class SharedBatchRenderer
 {
     private static bool _shadowRenderingEnabled = true;
-    public static bool ShadowRenderingEnabled => _shadowRenderingEnabled;
     public static void SetBatchShadowRenderingState(bool enabled) => _shadowRenderingEnabled = enabled;
 }
 

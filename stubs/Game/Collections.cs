@@ -4,14 +4,13 @@ using System.Collections.Generic;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp = 2, Persistent = 4 }
 
     public struct NativeArray<T> : IDisposable
     {
         internal T[] Items;
         internal NativeArray(T[] items, int length) { Items = items; Length = length; }
         public int Length { get; }
-        public bool IsCreated => Items != null;
         public T this[int index]
         {
             get { if ((uint)index >= (uint)Length) throw new IndexOutOfRangeException(); return Items[index]; }
@@ -25,7 +24,6 @@ namespace Unity.Collections
         private sealed class Buffer { public T[] Items = new T[4]; public int Length; }
         private Buffer _buffer;
         public NativeList(Allocator allocator) { _buffer = new Buffer(); }
-        public bool IsCreated => _buffer != null;
         public int Length => _buffer?.Length ?? 0;
         public T this[int index]
         {

@@ -44,8 +44,6 @@ namespace Bounce
         public override bool Equals(object o) => o is PlayerGuid g && Equals(g);
         public override int GetHashCode() => Value.GetHashCode();
         public override string ToString() => Value.ToString();
-        public static bool operator ==(PlayerGuid a, PlayerGuid b) => a.Value == b.Value;
-        public static bool operator !=(PlayerGuid a, PlayerGuid b) => a.Value != b.Value;
     }
 
     public readonly struct BoardGuid

@@ -8,7 +8,6 @@ namespace Unity.Mathematics
         public float x, y, z;
         public float3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static implicit operator Vector3(float3 v) => new Vector3(v.x, v.y, v.z);
-        public static implicit operator float3(Vector3 v) => new float3(v.x, v.y, v.z);
     }
 
     public struct float4

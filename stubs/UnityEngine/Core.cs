@@ -10,9 +10,9 @@ using UnityEngine.SceneManagement;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Cube = 3 }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DefaultExecutionOrderAttribute : Attribute
@@ -29,7 +29,6 @@ namespace UnityEngine
 
         public string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => _id;
 
         /// <summary>Runs once when the object is destroyed; stand-ins override it to release what they hold.</summary>
         protected virtual void OnObjectDestroyed() { }
@@ -44,7 +43,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object => (T)original.CloneObject();
 
         public static void Destroy(Object obj) => DestroyImmediate(obj);
-        public static void Destroy(Object obj, float delay) => DestroyImmediate(obj);
 
         public static void DestroyImmediate(Object obj)
         {
@@ -65,13 +63,11 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
             GameObject.Live.Where(g => includeInactive || g.activeInHierarchy)
                 .SelectMany(g => g.Components).OfType<T>().Where(c => c != null).ToArray();
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>(false).FirstOrDefault();
 
         static bool IsNull(Object o) => o is null || o.destroyed;
         public static bool operator ==(Object a, Object b) => IsNull(a) ? IsNull(b) : !IsNull(b) && ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsNull(o);
         public override bool Equals(object other) => other is Object o ? this == o : other is null && IsNull(this);
         public override int GetHashCode() => _id;
         public override string ToString() => name;
@@ -82,8 +78,6 @@ namespace UnityEngine
         internal static readonly List<GameObject> Live = new List<GameObject>();
         internal readonly List<Component> Components = new List<Component>();
         bool _activeSelf = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components)
         {
@@ -98,11 +92,9 @@ namespace UnityEngine
 
         public Transform transform { get; }
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public Scene scene { get; internal set; }
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public GameObject gameObject => this;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -121,10 +113,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => Components.FirstOrDefault(type.IsInstanceOfType);
-        public T[] GetComponents<T>() => Components.OfType<T>().ToArray();
-        public T GetComponentInChildren<T>() => GetComponent<T>() is T own && own != null ? own
-            : transform.Children.Select(c => c.gameObject.GetComponentInChildren<T>()).FirstOrDefault(c => c != null);
 
         public void SetActive(bool value)
         {
@@ -186,9 +174,6 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
-        public string tag => gameObject.tag;
-        public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
 
         internal void DestroyComponent()
         {
@@ -233,15 +218,7 @@ namespace UnityEngine
 
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Vector3 localScale { get; set; } = Vector3.one;
-        public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
         public Transform parent { get => _parent; set => SetParent(value); }
-        public int childCount => Children.Count;
-        public Transform GetChild(int i) => Children[i];
-        public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, localScale);
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public void SetParent(Transform p) => SetParent(p, true);
 
@@ -254,25 +231,15 @@ namespace UnityEngine
         }
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void LookAt(Vector3 target) => rotation = LookRotation(target - position);
-
-        static Quaternion LookRotation(Vector3 dir)
-        {
-            Vector3 f = dir.normalized;
-            float yaw = Mathf.Atan2(f.x, f.z) * Mathf.Rad2Deg, pitch = -Mathf.Atan2(f.y, Mathf.Sqrt(f.x * f.x + f.z * f.z)) * Mathf.Rad2Deg;
-            return Quaternion.Euler(pitch, yaw, 0f);
-        }
     }
 
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
     }
 
     public class BoxCollider : Collider { }
@@ -283,19 +250,13 @@ namespace UnityEngine
         public static double unscaledTimeAsDouble { get; internal set; }
         public static float unscaledTime => (float)unscaledTimeAsDouble;
         public static float unscaledDeltaTime { get; internal set; }
-        public static float time => unscaledTime;
-        public static double timeAsDouble => unscaledTimeAsDouble;
-        public static float deltaTime => unscaledDeltaTime;
-        public static float realtimeSinceStartup => unscaledTime;
     }
 
     public static class Input
     {
         internal static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKey(KeyCode key) => Down.Contains(key);
         public static string inputString { get; internal set; } = "";
-        public static Vector3 mousePosition { get; set; }
 
         /// <summary>The character a key types, or '\0' (letters lower case, as without shift).</summary>
         internal static char CharOf(KeyCode key)
@@ -314,7 +275,7 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
     }
 
-    public enum ShadowQuality { Disable, HardOnly, All }
+    public enum ShadowQuality { Disable, All = 2 }
 
     public static class QualitySettings
     {
@@ -325,9 +286,6 @@ namespace UnityEngine
     public struct LayerMask
     {
         static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Tiles", "Props", "Creatures", "Floor" };
-        public int value;
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static int NameToLayer(string name) => Array.IndexOf(Names, name);
         public static int GetMask(params string[] names)
         {
@@ -347,10 +305,7 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
         public static void LogError(object message) => Console.WriteLine(message);
-        public static void LogException(Exception e) => Console.WriteLine(e);
     }
 
     /// <summary>The host's side of the engine: steps frames and resets the world between runs.</summary>

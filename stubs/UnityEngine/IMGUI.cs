@@ -10,9 +10,9 @@ using System.Runtime.ExceptionServices;
 namespace UnityEngine
 {
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextClipping { Overflow, Clip }
+    public enum TextAnchor { MiddleLeft = 3, MiddleCenter, MiddleRight }
+    public enum FontStyle { Bold = 1 }
+    public enum TextClipping { Clip = 1 }
 
     public sealed class Event
     {
@@ -662,10 +662,6 @@ namespace UnityEngine
             GUIRunner.Queue.Add(new Event { type = EventType.MouseUp, mousePosition = to });
         }
 
-        /// <summary>Queues a mouse-wheel turn at a position (positive lines scroll down).</summary>
-        public static void Scroll(Vector2 pos, float lines) =>
-            GUIRunner.Queue.Add(new Event { type = EventType.ScrollWheel, mousePosition = pos, delta = new Vector2(0f, lines) });
-
         /// <summary>Queues one KeyDown event per character ('\b' is Backspace, '\n' Return); these reach only OnGUI, not Input.</summary>
         public static void TypeText(string text)
         {
@@ -677,9 +673,5 @@ namespace UnityEngine
                 GUIRunner.Queue.Add(new Event { type = EventType.KeyDown, keyCode = key, character = ch });
             }
         }
-
-        /// <summary>Queues a KeyDown event for OnGUI only (Input.GetKeyDown is not touched; Step's keys do both).</summary>
-        public static void PressKey(KeyCode key) =>
-            GUIRunner.Queue.Add(new Event { type = EventType.KeyDown, keyCode = key, character = Input.CharOf(key) });
     }
 }

@@ -8,18 +8,14 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, DefaultHDR = 9, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Clamp = 1 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0, ARGBHalf = 2, Default = 7, DefaultHDR = 9, RGHalf = 13, RHalf = 15, R8 = 16 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum CubemapFace { Unknown = -1, PositiveX, NegativeX, PositiveY, NegativeY, PositiveZ, NegativeZ }
+    public enum CubemapFace { Unknown = -1 }
 
-    public class UnityException : Exception
-    {
-        public UnityException() { }
-        public UnityException(string message) : base(message) { }
-    }
+    public class UnityException : Exception { }
 
     /// <summary>Values set on a material or property block by property id; ints are kept as floats, as the engine does.</summary>
     internal sealed class PropertyStore
@@ -66,9 +62,7 @@ namespace UnityEngine
 
         public Material(Shader shader) { this.shader = shader; }
         public Shader shader { get; set; }
-        public int passCount => shader != null ? shader.passCount : 0;
         public bool enableInstancing { get; set; }
-        public string[] shaderKeywords => _keywords.ToArray();
 
         public void SetFloat(int nameID, float value) => _values.Set(nameID, value);
         public void SetInt(int nameID, int value) => _values.Set(nameID, (float)value);
@@ -81,7 +75,6 @@ namespace UnityEngine
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 
         // Read-back, as the engine offers it (by id or by name).
-        public bool HasProperty(int nameID) => _values.Values.ContainsKey(nameID);
         public float GetFloat(int nameID) => _values.Get<float>(nameID);
         public int GetInt(int nameID) => (int)_values.Get<float>(nameID);
         public Vector4 GetVector(int nameID) => _values.Get<Vector4>(nameID);
@@ -99,15 +92,11 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         PropertyStore _values = new PropertyStore();
-
-        public bool isEmpty => _values.Values.Count == 0;
-        public void Clear() => _values.Values.Clear();
         public void SetInt(int nameID, int value) => _values.Set(nameID, (float)value);
         public void SetVector(int nameID, Vector4 value) => _values.Set(nameID, value);
         public void SetBuffer(int nameID, ComputeBuffer value) => _values.Set(nameID, value);
 
         // Read-back (GetBuffer is the stand-in's own, for hosts).
-        public float GetFloat(int nameID) => _values.Get<float>(nameID);
         public int GetInt(int nameID) => (int)_values.Get<float>(nameID);
         public Vector4 GetVector(int nameID) => _values.Get<Vector4>(nameID);
         public ComputeBuffer GetBuffer(int nameID) => _values.Get<ComputeBuffer>(nameID);
@@ -323,5 +312,5 @@ namespace UnityEngine.Experimental.Rendering
         None = 0, R8G8B8A8_UNorm = 8, R16G16B16A16_SFloat = 48, R32_SFloat = 49, R32G32_SFloat = 50, R32G32B32A32_SFloat = 52
     }
 
-    public enum FormatUsage { Sample = 0, Linear = 1, Render = 3, Blend = 4 }
+    public enum FormatUsage { Sample = 0, Render = 3 }
 }

@@ -6,18 +6,17 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-    public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    [Flags] public enum DepthTextureMode { None = 0, Depth = 1 }
+    public enum RenderingPath { UsePlayerSettings = -1, Forward = 1, DeferredShading = 3 }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { Hard = 1, Soft }
+    public enum LightRenderMode { ForcePixel = 1 }
 
     /// <summary>Command buffers attached to a camera or light, per event, in the order added.</summary>
     internal sealed class AttachedBuffers
     {
         readonly List<(int Event, CommandBuffer Buffer)> _list = new List<(int, CommandBuffer)>();
-        internal int Count => _list.Count;
         internal void Add(int evt, CommandBuffer buffer) => _list.Add((evt, buffer ?? throw new ArgumentNullException(nameof(buffer))));
         internal void Remove(int evt, CommandBuffer buffer) => _list.RemoveAll(p => p.Event == evt && p.Buffer == buffer);
         internal CommandBuffer[] Get(int evt) => _list.Where(p => p.Event == evt).Select(p => p.Buffer).ToArray();
@@ -57,7 +56,6 @@ namespace UnityEngine
         public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) => _buffers.Add((int)evt, buffer);
         public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) => _buffers.Remove((int)evt, buffer);
         public CommandBuffer[] GetCommandBuffers(CameraEvent evt) => _buffers.Get((int)evt);
-        public int commandBufferCount => _buffers.Count;
 
         /// <summary>Records the render (with the commands of every attached buffer) in Graphics.Commands; fails for a target that is not a cube.</summary>
         public bool RenderToCubemap(RenderTexture cubemap) => RenderToCubemap(cubemap, 63);
@@ -101,7 +99,6 @@ namespace UnityEngine
         public void AddCommandBuffer(LightEvent evt, CommandBuffer buffer) => _buffers.Add((int)evt, buffer);
         public void RemoveCommandBuffer(LightEvent evt, CommandBuffer buffer) => _buffers.Remove((int)evt, buffer);
         public CommandBuffer[] GetCommandBuffers(LightEvent evt) => _buffers.Get((int)evt);
-        public int commandBufferCount => _buffers.Count;
     }
 
     /// <summary>Immediate calls, kept in order in Commands (GL calls too) for hosts to read.</summary>
@@ -151,11 +148,11 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum CameraEvent { BeforeLighting = 6, BeforeForwardOpaque = 10, AfterForwardAlpha = 17, BeforeImageEffects = 18 }
-    public enum LightEvent { BeforeShadowMap = 0, AfterShadowMap = 1 }
-    public enum BuiltinRenderTextureType { PropertyName = -4, RenderTexture = -2, BindableTexture = -1, None = 0, CurrentActive = 1, CameraTarget = 2 }
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
-    public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
-    public enum ShadowSamplingMode { CompareDepths, RawDepth, None }
+    public enum LightEvent { AfterShadowMap = 1 }
+    public enum BuiltinRenderTextureType { PropertyName = -4, RenderTexture = -2, BindableTexture = -1, CurrentActive = 1, CameraTarget = 2 }
+    public enum GraphicsDeviceType { Direct3D11 = 2, Vulkan = 21 }
+    public enum TextureDimension { Tex2D = 2, Cube = 4, CubeArray = 6 }
+    public enum ShadowSamplingMode { CompareDepths }
 
     /// <summary>One recorded rendering call: the method's name and the objects passed (the stand-in's read-back for hosts).</summary>
     public readonly struct RenderCommand
@@ -184,8 +181,6 @@ namespace UnityEngine.Rendering
         public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) => new RenderTargetIdentifier(type);
         public static implicit operator RenderTargetIdentifier(int nameID) => new RenderTargetIdentifier(nameID);
         public static implicit operator RenderTargetIdentifier(Texture tex) => new RenderTargetIdentifier(tex);
-        public static bool operator ==(RenderTargetIdentifier a, RenderTargetIdentifier b) => a.Equals(b);
-        public static bool operator !=(RenderTargetIdentifier a, RenderTargetIdentifier b) => !a.Equals(b);
         public bool Equals(RenderTargetIdentifier o) => Type == o.Type && NameID == o.NameID && ReferenceEquals(Texture, o.Texture);
         public override bool Equals(object o) => o is RenderTargetIdentifier r && Equals(r);
         public override int GetHashCode() => HashCode.Combine(Type, NameID, Texture);

@@ -6,8 +6,8 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-    [Flags] public enum ComputeBufferType { Default = 0, Raw = 1, Append = 2, Counter = 4, Constant = 8, Structured = 16, IndirectArguments = 256 }
+    public enum MeshTopology { Triangles = 0 }
+    [Flags] public enum ComputeBufferType { Default = 0, Structured = 16 }
 
     /// <summary>
     /// Vertices, uv and one index list per sub-mesh (relative to its base vertex), laid out one after another in a
@@ -69,7 +69,6 @@ namespace UnityEngine
         SubMesh Sub(int submesh) => submesh >= 0 && submesh < subMeshCount ? _subMeshes[submesh] : throw new IndexOutOfRangeException("Specified sub mesh is out of range.");
         public MeshTopology GetTopology(int submesh) => Sub(submesh).Topology;
         public int[] GetIndices(int submesh) { SubMesh s = Sub(submesh); return CanRead() ? s.Indices.Select(i => i + s.BaseVertex).ToArray() : Array.Empty<int>(); }
-        public int[] GetTriangles(int submesh) => GetTopology(submesh) == MeshTopology.Triangles ? GetIndices(submesh) : Array.Empty<int>();
         public uint GetIndexStart(int submesh) { Sub(submesh); return (uint)_subMeshes.Take(submesh).Sum(s => s.Indices.Length); }
         public uint GetIndexCount(int submesh) => (uint)Sub(submesh).Indices.Length;
         public uint GetBaseVertex(int submesh) => (uint)Sub(submesh).BaseVertex;
@@ -108,8 +107,6 @@ namespace UnityEngine
             return i >= 0 ? i : throw new ArgumentException($"Kernel '{name}' not found.");
         }
 
-        public bool HasKernel(string name) => Array.IndexOf(_kernels, name) >= 0;
-
         void Add(string command, int kernelIndex, params object[] args)
         {
             if (kernelIndex < -1 || kernelIndex >= _kernels.Length) throw new ArgumentException("Kernel index (" + kernelIndex + ") out of range");
@@ -140,14 +137,11 @@ namespace UnityEngine
             if (store == null || store.GetType().GetElementType() != element) store = Array.CreateInstance(element, count);
             Array.Copy(data, managedStart, store, bufferStart, n);
         }
-
-        internal static void Get(Array store, Array data) { if (store != null) Array.Copy(store, data, Math.Min(store.Length, data.Length)); }
     }
 
     public sealed class ComputeBuffer : IDisposable
     {
         Array _data;
-        bool _released;
 
         public ComputeBuffer(int count, int stride) : this(count, stride, ComputeBufferType.Default) { }
 
@@ -159,22 +153,18 @@ namespace UnityEngine
 
         public int count { get; }
         public int stride { get; }
-        public bool IsValid() => !_released;
-        public void SetData(Array data) => SetData(data, 0, 0, data.Length);
         public void SetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count) =>
             BufferData.Set(ref _data, this.count, data, managedBufferStartIndex, computeBufferStartIndex, count);
-        public void GetData(Array data) => BufferData.Get(_data, data);
-        public void Release() { _released = true; _data = null; }
+        public void Release() { _data = null; }
         public void Dispose() => Release();
     }
 
     public sealed class GraphicsBuffer : IDisposable
     {
         [Flags]
-        public enum Target { Vertex = 1, Index = 2, CopySource = 4, CopyDestination = 8, Structured = 16, Raw = 32, Append = 64, Counter = 128, IndirectArguments = 256, Constant = 512 }
+        public enum Target { CopySource = 4, CopyDestination = 8, IndirectArguments = 256 }
 
         Array _data;
-        bool _released;
 
         public GraphicsBuffer(Target target, int count, int stride)
         {
@@ -185,12 +175,9 @@ namespace UnityEngine
         public Target target { get; }
         public int count { get; }
         public int stride { get; }
-        public bool IsValid() => !_released;
-        public void SetData(Array data) => SetData(data, 0, 0, data.Length);
         public void SetData(Array data, int managedBufferStartIndex, int graphicsBufferStartIndex, int count) =>
             BufferData.Set(ref _data, this.count, data, managedBufferStartIndex, graphicsBufferStartIndex, count);
-        public void GetData(Array data) => BufferData.Get(_data, data);
-        public void Release() { _released = true; _data = null; }
+        public void Release() { _data = null; }
         public void Dispose() => Release();
         internal void CopyFrom(GraphicsBuffer source) => _data = (Array)source._data?.Clone();
     }

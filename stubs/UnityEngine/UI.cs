@@ -2,7 +2,7 @@
 // plain holders with no raycasting or drawing; a host sets the event system's selection and a field's focus.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public sealed class Canvas : Behaviour
     {
