@@ -20,7 +20,7 @@ namespace TSDynamicFoV.Tests
         AssetMeshRenderer _wall;
         readonly List<ZonePresentation> _zones = new List<ZonePresentation>();
 
-        FoVSettings Settings => (FoVSettings)typeof(Plugin).GetField("_settings", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_plugin);
+        FoVSettings Settings => SettingsOf(_plugin);
         static BoardPresentation Board => BoardSessionManager.BoardPresentation;
         static Camera Main => CameraController.GetCamera();
 

@@ -14,12 +14,6 @@ namespace TSDynamicFoV.Tests
     {
         const string Unavailable = "Native shadows unavailable";
 
-        void WriteConfig(params string[] lines)
-        {
-            Directory.CreateDirectory(ConfigDir);
-            File.WriteAllLines(ConfigPath, lines);
-        }
-
         void WriteNative(string shadows = "Soft", float range = 10f, float selfReveal = 0.65f) =>
             WriteConfig("[Рендер]", "RenderBackend = Native", "NativeShadows = " + shadows,
                 "[Источники зрения]", "DefaultVisionRangeTiles = " + range.ToString(CultureInfo.InvariantCulture),

@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Logging;
 using TSDynamicFoV;
+using TSDynamicFoV.Config;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -41,6 +43,17 @@ namespace TSDynamicFoV.Tests
             }
             return values;
         }
+
+        /// <summary>A stored config file, as a user or an earlier run left it.</summary>
+        protected void WriteConfig(params string[] lines)
+        {
+            Directory.CreateDirectory(ConfigDir);
+            File.WriteAllLines(ConfigPath, lines);
+        }
+
+        /// <summary>The plug-in's own settings object.</summary>
+        protected static FoVSettings SettingsOf(Plugin plugin) =>
+            (FoVSettings)typeof(Plugin).GetField("_settings", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(plugin);
 
         /// <summary>BepInEx creates the plug-in's component on its own object, kept across scenes.</summary>
         protected static Plugin LoadPlugin()

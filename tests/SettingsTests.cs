@@ -20,13 +20,7 @@ namespace TSDynamicFoV.Tests
         static T Field<T>(Plugin p, string name) =>
             (T)typeof(Plugin).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(p)!;
 
-        static FoVSettings Settings(Plugin p) => Field<FoVSettings>(p, "_settings");
-
-        void WriteConfig(params string[] lines)
-        {
-            Directory.CreateDirectory(ConfigDir);
-            File.WriteAllLines(ConfigPath, lines);
-        }
+        static FoVSettings Settings(Plugin p) => SettingsOf(p);
 
         [Fact]
         public void FreshStartWritesEveryOptionWithItsDefault()

@@ -15,8 +15,7 @@ namespace TSDynamicFoV.Tests
 {
     public class WindowTests : PluginHost
     {
-        static FoVSettings S(Plugin p) =>
-            (FoVSettings)typeof(Plugin).GetField("_settings", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(p)!;
+        static FoVSettings S(Plugin p) => SettingsOf(p);
 
         static void Frame(params KeyCode[] keys) => EngineHost.Step(1f / 60f, keys);
 
