@@ -55,11 +55,6 @@ namespace TSDynamicFoV.Tests
         [InlineData("Производительность", "DragUpdateMode", "9", "Smooth60Hz")]
         [InlineData("Точность и края", "PcfQuality", "7", "Pcss")]
         [InlineData("Точность и края", "PcssRenderResolution", "5", "Full")]
-        [InlineData("Источники зрения", "DefaultVisionRangeTiles", "NaN", "60")]
-        [InlineData("Источники зрения", "CaptureRangeTiles", "NaN", "60")]
-        [InlineData("Источники зрения", "RangeFadeTiles", "NaN", "2.5")]
-        [InlineData("Точность и края", "SelfRevealRadius", "Infinity", "0.65")]
-        [InlineData("Производительность", "FadeSpeed", "NaN", "8")]
         public void BadStoredValueGetsItsDefault(string section, string key, string stored, string repaired)
         {
             WriteConfig("[" + section + "]", key + " = " + stored);
@@ -90,7 +85,6 @@ namespace TSDynamicFoV.Tests
         [InlineData("30", "20", true, false, 30f, 60f)]
         [InlineData("45", "20", true, true, 45f, 45f)]
         [InlineData("4", "3", true, true, 4f, 10f)]
-        [InlineData("80", "70", true, true, 80f, 60f)]
         public void RangesMigrateOnceAndCaptureFollowsVision(string vision, string capture, bool defaultsDone, bool captureDone, float expectedVision, float expectedCapture)
         {
             WriteConfig("[Общие]", "MigratedDefaultsV012 = " + defaultsDone, "MigratedCaptureRangeV115 = " + captureDone,
@@ -172,7 +166,10 @@ namespace TSDynamicFoV.Tests
         [Fact]
         public void EditedPresetsSurviveARestart()
         {
+            WriteConfig("[Пресеты]", "Selected = 7", "[Пресет 1]", "Darkness = 150");
             var plugin = LoadPlugin();
+            var start = Field<PresetSession>(plugin, "_presets").Local;
+            Assert.Equal((2, 100), (start.Selected, start[0].Darkness));
             var edited = new PresetLibrary(1, new ShadowPreset("Cave", 90, 50, 30), new ShadowPreset("Town", 40, 10, 0), new ShadowPreset("Wilds", 70, 20, 15));
             typeof(Plugin).GetMethod("EditPresets", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(plugin, new object[] { edited });
             EngineHost.Step(0.2f);

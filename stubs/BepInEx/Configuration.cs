@@ -36,16 +36,24 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
+        public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }
 
-    /// <summary>Documents the range in the file; like the mod expects, values are not clamped to it.</summary>
+    /// <summary>Documents the range in the file and clamps every value set to it (by CompareTo, so a NaN float gives MinValue).</summary>
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
         public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
 
         public T MinValue { get; }
         public T MaxValue { get; }
+
+        public override object Clamp(object value)
+        {
+            if (MinValue.CompareTo(value) > 0) return MinValue;
+            if (MaxValue.CompareTo(value) < 0) return MaxValue;
+            return value;
+        }
 
         public override string ToDescriptionString() =>
             "# Acceptable value range: From " + ConfigFile.ToText(MinValue) + " to " + ConfigFile.ToText(MaxValue);
@@ -107,12 +115,13 @@ namespace BepInEx.Configuration
             _value = defaultValue;
         }
 
-        /// <summary>Setting a different value raises ConfigFile.SettingChanged (and saves when SaveOnConfigSet).</summary>
+        /// <summary>The value is clamped to the description's range; a different value raises ConfigFile.SettingChanged (and saves when SaveOnConfigSet).</summary>
         public T Value
         {
             get => _value;
             set
             {
+                if (Description.AcceptableValues != null) value = (T)Description.AcceptableValues.Clamp(value);
                 if (EqualityComparer<T>.Default.Equals(_value, value)) return;
                 _value = value;
                 ConfigFile.OnSettingChanged(this);
