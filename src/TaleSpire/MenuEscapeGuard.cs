@@ -24,7 +24,7 @@ namespace TSDynamicFoV.TaleSpire
         private static Func<bool> _suppressEscape;
 
         private readonly Func<bool> _localSuppressEscape;
-        private readonly Harmony _harmony = new Harmony( "com.dalritra.talespire.dynamicfov.escape" );
+        private readonly Harmony _harmony = new Harmony( "com.dalritra.talespire.dynamicfov.escape." + Guid.NewGuid().ToString( "N" ) );
         private MethodInfo _escapeHandler;
 
         public MenuEscapeGuard( Func<bool> suppressEscape, ManualLogSource log )
