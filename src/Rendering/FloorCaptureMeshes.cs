@@ -44,13 +44,13 @@ namespace TSDynamicFoV.Rendering
         /// If patching fails, only a warning is logged; the first ResolvePending sweep still
         /// classifies whatever is registered by then.
         /// </summary>
-        public static void Initialize(Harmony patch, ManualLogSource log)
+        public static void Initialize(Harmony harmony, ManualLogSource log)
         {
             _log = log;
             _seededExisting = false;
             try
             {
-                patch.Patch(AccessTools.Method(typeof(PlaceableManager), nameof(PlaceableManager.CompletePlaceableRegistration)),
+                harmony.Patch(AccessTools.Method(typeof(PlaceableManager), nameof(PlaceableManager.CompletePlaceableRegistration)),
                     postfix: new HarmonyMethod(typeof(FloorCaptureMeshes), nameof(QueuePlaceable)));
             }
             catch (System.Exception ex) { log.LogWarning("FoV floor proxy registration unavailable: " + ex.Message); }

@@ -12,7 +12,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using Bouncyrock.Rendering;
-using IndirectUtility = Bouncyrock.Rendering.IndirectInstancingArgs;
 
 namespace TSDynamicFoV.Rendering
 {
@@ -22,7 +21,7 @@ namespace TSDynamicFoV.Rendering
     /// </summary>
     internal static class OccluderCaptureMeshes
     {
-        private static HarmonyLib.Harmony _patch;
+        private static Harmony _harmony;
         /// <summary>
         /// Keyed by source mesh. A null value records that the mesh gets no roof proxy, so
         /// IsCandidate and Build run once per mesh.
@@ -35,9 +34,9 @@ namespace TSDynamicFoV.Rendering
         {
             public readonly Mesh Mesh;
             public readonly int SubMeshIndex;
-            public readonly IndirectUtility Args;
+            public readonly IndirectInstancingArgs Args;
 
-            public CachedCaptureArgs(Mesh mesh, int subMeshIndex, IndirectUtility args)
+            public CachedCaptureArgs(Mesh mesh, int subMeshIndex, IndirectInstancingArgs args)
             {
                 Mesh = mesh;
                 SubMeshIndex = subMeshIndex;
@@ -55,7 +54,7 @@ namespace TSDynamicFoV.Rendering
         public static Camera CaptureCamera;
 
         /// <summary>
-        /// A patching exception is logged as a warning and vanilla meshes stay in use. _patch is
+        /// A patching exception is logged as a warning and vanilla meshes stay in use. _harmony is
         /// assigned before Patch runs, so the floor patches still initialize when only this
         /// transpiler failed.
         /// </summary>
@@ -63,8 +62,8 @@ namespace TSDynamicFoV.Rendering
         {
             try
             {
-                _patch = new HarmonyLib.Harmony("com.dalritra.talespire.dynamicfov.occluders");
-                _patch.Patch(
+                _harmony = new Harmony("com.dalritra.talespire.dynamicfov.occluders");
+                _harmony.Patch(
                     AccessTools.Method(typeof(BoardPresentation), "CullAndRenderOccludersToCubemap"),
                     transpiler: new HarmonyMethod(typeof(OccluderCaptureMeshes), nameof(UseCaptureMesh)));
             }
@@ -73,8 +72,8 @@ namespace TSDynamicFoV.Rendering
                 log.LogWarning("FoV native capture mesh patch unavailable: " + ex.Message);
             }
 
-            if (_patch != null)
-                FloorCaptureMeshes.Initialize(_patch, log);
+            if (_harmony != null)
+                FloorCaptureMeshes.Initialize(_harmony, log);
         }
 
         // Replaces each `renderer.OccluderMesh` load with `Resolve(renderer, camera)`.
@@ -129,7 +128,7 @@ namespace TSDynamicFoV.Rendering
             }
             if (mesh != null)
             {
-                proxyIndexCount = 36;
+                proxyIndexCount = RoofProxyMesh.ProxyIndexCount;
                 return mesh;
             }
             return FloorCaptureMeshes.Get(renderer) ?? renderer.OccluderMesh;
@@ -165,7 +164,7 @@ namespace TSDynamicFoV.Rendering
             // SubMeshIndex 3 on a mesh with 2 submeshes becomes 1; a mesh reporting 0 submeshes
             // gives 0.
             int subMeshIndex = Mathf.Clamp(renderer.SubMeshIndex, 0, System.Math.Max(0, argsMesh.subMeshCount - 1));
-            var args = new IndirectUtility(argsMesh, subMeshIndex);
+            var args = new IndirectInstancingArgs(argsMesh, subMeshIndex);
             // Roof proxies replace the index count taken from the source mesh.
             if (proxyIndexCount != 0)
                 args.IndexCountPerInstance = proxyIndexCount;
@@ -196,8 +195,8 @@ namespace TSDynamicFoV.Rendering
         public static void Shutdown()
         {
             Clear();
-            _patch?.UnpatchSelf();
-            _patch = null;
+            _harmony?.UnpatchSelf();
+            _harmony = null;
             FloorCaptureMeshes.Shutdown();
         }
     }
