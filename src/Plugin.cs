@@ -37,7 +37,7 @@ namespace TSDynamicFoV
         /// StopRendering clears them.
         /// </summary>
         private readonly List<VisionCandidate> _candidates = new List<VisionCandidate>(32);
-        private readonly List<ResolvedVisionSource> _activeSources = new List<ResolvedVisionSource>(12);
+        private readonly List<ResolvedVisionSource> _activeSources = new List<ResolvedVisionSource>(FoVLogic.MaxSupportedSources);
 
         private FoVSettings _settings;
         private TSDynamicFoV.Config.PresetStore _presetStore;
@@ -200,7 +200,7 @@ namespace TSDynamicFoV
                     _settings.GmPreviewSelected.Value,
                     _settings.ClampedDefaultVisionRange,
                     _settings.ClampedCaptureRange,
-                    12,
+                    FoVLogic.MaxSupportedSources,
                     _activeSources
                 );
             }

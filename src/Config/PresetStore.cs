@@ -19,7 +19,7 @@ internal sealed class PresetStore
     /// <summary>
     /// Always three slots, matching the 0 to 2 selection range and the three presets Load reads.
     /// </summary>
-    private readonly Slot[] _slots = new Slot[3];
+    private readonly Slot[] _slots = new Slot[PresetLibrary.Count];
 
     public PresetStore(ConfigFile config)
     {

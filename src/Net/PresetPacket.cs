@@ -27,7 +27,7 @@ namespace TSDynamicFoV.Net {
       if (library != null) {
         using var body = new MemoryStream();
         body.WriteByte((byte)library.Selected);
-        for (int i = 0; i < 3; i++) { var p = library[i]; byte[] name = Utf8.GetBytes(p.Name); body.WriteByte((byte)name.Length); body.Write(name, 0, name.Length); body.WriteByte((byte)p.Darkness); body.WriteByte((byte)p.Desaturation); body.WriteByte((byte)p.CoolTint); }
+        for (int i = 0; i < PresetLibrary.Count; i++) { var p = library[i]; byte[] name = Utf8.GetBytes(p.Name); body.WriteByte((byte)name.Length); body.Write(name, 0, name.Length); body.WriteByte((byte)p.Darkness); body.WriteByte((byte)p.Desaturation); body.WriteByte((byte)p.CoolTint); }
         raw = body.ToArray();
         // Deflate is tried only for bodies of 96 bytes or more, and its output is kept only if
         // shorter. For example, three 10-byte names give 1 + 3 × 14 = 43 bytes, sent raw in a
@@ -59,7 +59,7 @@ namespace TSDynamicFoV.Net {
         // invalid bytes. Truncated input throws EndOfStreamException. The catch blocks turn all of
         // these into false, and leftover bytes after the third slot are refused as well.
         ShadowPreset ReadSlot() { int n = values.ReadByte(); if (n == 0 || n > 84) throw new InvalidDataException(); return new ShadowPreset(Utf8.GetString(values.ReadBytes(n)), values.ReadByte(), values.ReadByte(), values.ReadByte()); }
-        int selected = values.ReadByte(); if (selected >= 3) return false;
+        int selected = values.ReadByte(); if (selected >= PresetLibrary.Count) return false;
         var value = new PresetLibrary(selected, ReadSlot(), ReadSlot(), ReadSlot()); if (values.BaseStream.Position != values.BaseStream.Length) return false;
         library = value; return true;
       } catch (IOException) {

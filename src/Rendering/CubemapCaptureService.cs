@@ -154,8 +154,8 @@ namespace TSDynamicFoV.Rendering
         /// Holds source indices, not slot indices. The dirty list later also receives the moving
         /// sources that fit the budget.
         /// </summary>
-        private readonly List<int> _dirtyCaptureOrder = new List<int>(12);
-        private readonly List<int> _movingCaptureOrder = new List<int>(12);
+        private readonly List<int> _dirtyCaptureOrder = new List<int>(MaxSlots);
+        private readonly List<int> _movingCaptureOrder = new List<int>(MaxSlots);
         /// <summary>
         /// During a resize, entry d names the old slot whose contents move to new slot d.
         /// </summary>
@@ -163,7 +163,7 @@ namespace TSDynamicFoV.Rendering
         /// <summary>
         /// Holds slot indices whose exact cube is current but whose helper cubes are missing.
         /// </summary>
-        private readonly List<int> _auxQueue = new List<int>(12);
+        private readonly List<int> _auxQueue = new List<int>(MaxSlots);
         /// <summary>
         /// Geometry range per source index, computed in the scheduling pass and reused when the
         /// capture runs.

@@ -28,10 +28,10 @@ namespace TSDynamicFoV.Rendering
         /// <summary>
         /// These arrays have a fixed size of 12, so ObserveSources throws if count is above 12.
         /// </summary>
-        private readonly string[] _sourceIds = new string[12];
-        private readonly Vector4[] _sourcePositions = new Vector4[12];
-        private readonly Vector4[] _sourceLivePositions = new Vector4[12];
-        private readonly Vector4[] _sourceParams = new Vector4[12];
+        private readonly string[] _sourceIds = new string[CubemapCaptureService.MaxSlots];
+        private readonly Vector4[] _sourcePositions = new Vector4[CubemapCaptureService.MaxSlots];
+        private readonly Vector4[] _sourceLivePositions = new Vector4[CubemapCaptureService.MaxSlots];
+        private readonly Vector4[] _sourceParams = new Vector4[CubemapCaptureService.MaxSlots];
         private readonly RenderTexture[] _textures = new RenderTexture[2];
         private int _readIndex;
         private int _previousFrame = -1;

@@ -90,7 +90,7 @@ namespace TSDynamicFoV.Rendering
         /// <summary>
         /// Fixed at twelve entries; UpdateFrame compares and copies the first sourceCount items.
         /// </summary>
-        private readonly Vector4[] _lastPosRange = new Vector4[12], _lastSourceParams = new Vector4[12], _lastLivePos = new Vector4[12];
+        private readonly Vector4[] _lastPosRange = new Vector4[CubemapCaptureService.MaxSlots], _lastSourceParams = new Vector4[CubemapCaptureService.MaxSlots], _lastLivePos = new Vector4[CubemapCaptureService.MaxSlots];
         private bool _arraysUploaded;
 
         /// <summary>
@@ -107,11 +107,11 @@ namespace TSDynamicFoV.Rendering
             _material = new Material(fovShader) { hideFlags = HideFlags.HideAndDontSave };
             // The bias, softness and radius defaults are set only here; UpdateFrame never changes
             // them.
-            _material.SetFloat(DepthBiasId, 0.02f);
-            _material.SetFloat(SlopeBiasId, 0.015f);
-            _material.SetFloat(EdgeSoftnessId, 0.02f);
-            _material.SetFloat(PcfRadiusId, 0.02f);
-            _material.SetFloat(PcssRadiusId, 0.5f);
+            _material.SetFloat(DepthBiasId, FoVSettings.DepthBias);
+            _material.SetFloat(SlopeBiasId, FoVSettings.SlopeBias);
+            _material.SetFloat(EdgeSoftnessId, FoVSettings.EdgeSoftness);
+            _material.SetFloat(PcfRadiusId, FoVSettings.PcfRadius);
+            _material.SetFloat(PcssRadiusId, FoVSettings.PcssSourceRadius);
             _cmdBuffer = new CommandBuffer { name = "TSDynamicFoV_ShadowPass" };
             // These events fire for every camera; the handlers act only for the attached one.
             Camera.onPreRender += OnCameraPreRender;

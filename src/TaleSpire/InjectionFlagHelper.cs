@@ -53,8 +53,8 @@ namespace TSDynamicFoV.TaleSpire
             BepInPlugin metadata = plugin?.Info?.Metadata;
             // A blank or missing metadata name falls back to a fixed name, and a missing version
             // falls back to a fixed version string; these same values are later used for removal.
-            _modName = !string.IsNullOrWhiteSpace( metadata?.Name ) ? metadata!.Name.Trim() : "TSDynamicFoV";
-            _modVersion = metadata?.Version != null ? metadata.Version.ToString() : "1.2.6";
+            _modName = !string.IsNullOrWhiteSpace( metadata?.Name ) ? metadata!.Name.Trim() : Plugin.PluginName;
+            _modVersion = metadata?.Version != null ? metadata.Version.ToString() : Plugin.PluginVersion;
 
             SceneManager.sceneLoaded += OnSceneLoaded;
             SceneManager.sceneUnloaded += OnSceneUnloaded;

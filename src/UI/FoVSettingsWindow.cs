@@ -37,7 +37,7 @@ namespace TSDynamicFoV.UI
         private const float WindowWidth = 404f;
 
         // Shown in the settings title bar.
-        private static readonly string VersionLabel = "v1.2.6";
+        private static readonly string VersionLabel = "v" + Plugin.PluginVersion;
 
         /// <summary>
         /// Chooses which cards the scroll area draws; the choice is applied through `_layoutTab`,
@@ -811,7 +811,7 @@ namespace TSDynamicFoV.UI
             GUILayout.Space(5f);
 
             // Always draws exactly three slots, so the library must support indices 0 through 2.
-            for (var index = 0; index < 3; index++)
+            for (var index = 0; index < PresetLibrary.Count; index++)
             {
                 if (index > 0)
                 {
@@ -973,7 +973,7 @@ namespace TSDynamicFoV.UI
                 && (current.keyCode == KeyCode.Return || current.keyCode == KeyCode.KeypadEnter);
             var escapeHit = current != null && current.type == EventType.KeyDown && current.keyCode == KeyCode.Escape;
             // Input is limited to 28 characters, and a null draft is treated as empty.
-            _nameDraft = GUILayout.TextField(_nameDraft ?? string.Empty, 28, _nameFieldStyle, OptNameField);
+            _nameDraft = GUILayout.TextField(_nameDraft ?? string.Empty, ShadowPreset.MaxNameLength, _nameFieldStyle, OptNameField);
             // Focus is requested on a Repaint pass, after the named field exists. Clearing the
             // flag afterwards stops later frames from pulling focus back if the user clicks
             // elsewhere.
