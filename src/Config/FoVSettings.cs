@@ -333,16 +333,16 @@ public sealed class FoVSettings
         config.SaveOnConfigSet = false;
         try
         {
-            var ddCubemap = new ConfigDefinition("Производительность", "CubemapResolution");
+            var cubemapDefinition = new ConfigDefinition("Производительность", "CubemapResolution");
 
             // Read the stored value as raw text before rebinding with the enum type.
-            var rawCubemap = config.Bind(ddCubemap, string.Empty).Value;
+            var rawCubemap = config.Bind(cubemapDefinition, string.Empty).Value;
             // Removing the string entry frees the definition to be bound again with the enum type;
             // the raw text survives in the local.
-            config.Remove(ddCubemap);
+            config.Remove(cubemapDefinition);
 
             CubemapResolution = config.Bind(
-                ddCubemap,
+                cubemapDefinition,
                 CubemapResolutionOption.Res1024,
                 new ConfigDescription("Shadow cubemap face resolution (256, 512, 1024)."));
 

@@ -54,10 +54,10 @@ namespace TSDynamicFoV.Net {
       _roomActors.Clear(); if (board != Guid.Empty && localActor > 0) { _roomActors.Add(localActor); if (roomActors != null) foreach (int actor in roomActors) if (actor > 0) _roomActors.Add(actor); foreach (int actor in _gmActors) _roomActors.Add(actor); }
       // A player keeps a snapshot it already received when the roster shows no GM but that
       // publisher's actor is still in the room.
-      bool retainedCompleteSnapshotNoGmObservation = !changed && !localGm && _confirmedRemotePublisher > 0 && _gmActors.Count == 0 && _roomActors.Contains(_confirmedRemotePublisher) && _remote != null;
+      bool keepSnapshotWithoutGm = !changed && !localGm && _confirmedRemotePublisher > 0 && _gmActors.Count == 0 && _roomActors.Contains(_confirmedRemotePublisher) && _remote != null;
       // The confirmed publisher is dropped on a board or actor change, when it leaves the GM set,
       // or when the local side is a GM with a lower ID.
-      if (changed || _confirmedRemotePublisher != 0 && !retainedCompleteSnapshotNoGmObservation && (!_gmActors.Contains(_confirmedRemotePublisher) || localGm && localActor < _confirmedRemotePublisher)) _confirmedRemotePublisher = 0;
+      if (changed || _confirmedRemotePublisher != 0 && !keepSnapshotWithoutGm && (!_gmActors.Contains(_confirmedRemotePublisher) || localGm && localActor < _confirmedRemotePublisher)) _confirmedRemotePublisher = 0;
       _board = changed && (board == Guid.Empty || localActor <= 0) ? Guid.Empty : board; _localActor = _board == Guid.Empty ? 0 : localActor; _localGm = _board != Guid.Empty && localGm;
       if (gmRosterChanged) { if (!IsPublisher && _remote == null) _nextSend = 0; _unansweredRequests = 0; _requestInterval = 2f; _lowerGmProbes = 0; _nextProbeLowerGm = 0; }
       if (!changed && wasPublisher == IsPublisher && wasPublisherActor == _confirmedRemotePublisher && wasFollowing == Following) return;
@@ -65,7 +65,7 @@ namespace TSDynamicFoV.Net {
       // is bumped so followers take the next snapshot as newer. When a lower-ID GM exists, the
       // first snapshot is held back 0.35 seconds so the probe to that GM goes out first.
       if (IsPublisher) { _remote = null; _receivedRevision = 0; if (!changed) _revision++; _publish = true; _deferInitialPublish = HasLowerIdRemoteGm(out _); _nextSend = 0; _lowerGmProbes = 0; _nextProbeLowerGm = 0; }
-      else if (!retainedCompleteSnapshotNoGmObservation) { _remote = null; _receivedRevision = 0; _publish = false; _deferInitialPublish = false; _nextSend = 0; _requestInterval = 2f; _unansweredRequests = 0; }
+      else if (!keepSnapshotWithoutGm) { _remote = null; _receivedRevision = 0; _publish = false; _deferInitialPublish = false; _nextSend = 0; _requestInterval = 2f; _unansweredRequests = 0; }
     }
 
     private static bool SamePositiveSet(HashSet<int> current, IReadOnlyCollection<int> incoming) {

@@ -1184,14 +1184,14 @@ namespace TSDynamicFoV.Rendering
             // slot 6 gives _resizeFrom[2] = 6. If no unclaimed slot is left, the resize fails.
             if (capacity < oldCapacity)
             {
-                int valid = 0;
+                int freeSlot = 0;
                 for (int source = 0; source < sourceCount; source++)
                 {
                     int slot = _sourceToSlot[source];
                     if (slot < capacity) continue;
-                    while (valid < capacity && _slotClaimed[valid]) valid++;
-                    if (valid >= capacity) return false;
-                    _resizeFrom[valid++] = slot;
+                    while (freeSlot < capacity && _slotClaimed[freeSlot]) freeSlot++;
+                    if (freeSlot >= capacity) return false;
+                    _resizeFrom[freeSlot++] = slot;
                 }
             }
 

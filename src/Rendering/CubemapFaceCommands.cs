@@ -41,7 +41,7 @@ namespace TSDynamicFoV.Rendering
             for (int c = 0; c < _faces.Length; c++) _faces[c] = new CommandBuffer { name = "FoV capture face " + c };
         }
 
-        public void Clear() { foreach (CommandBuffer i in _faces) i.Clear(); }
+        public void Clear() { foreach (CommandBuffer face in _faces) face.Clear(); }
 
         /// <summary>
         /// Each face gets its own instance offset, offset + c * faceStride, and its own 5-uint
@@ -144,6 +144,6 @@ namespace TSDynamicFoV.Rendering
         /// gives 3.
         /// </summary>
         static Vector4 ViewRow(Vector3 axis, Vector3 eye) { return new Vector4(axis.x, axis.y, axis.z, -Vector3.Dot(axis, eye)); }
-        public void Dispose() { foreach (CommandBuffer i in _faces) i.Release(); _floor.Release(); }
+        public void Dispose() { foreach (CommandBuffer face in _faces) face.Release(); _floor.Release(); }
     }
 }

@@ -56,32 +56,32 @@ namespace TSDynamicFoV.Rendering
                 BundleLoaded = true;
 
                 // Look the shader up by name, then by asset path, then by enumerating the bundle.
-                var s2 = _bundle.LoadAsset<Shader>(TargetShaderName);
-                if (s2 == null) s2 = _bundle.LoadAsset<Shader>("Assets/Shaders/TSDynamicFoV.shader");
-                if (s2 == null)
+                var shader = _bundle.LoadAsset<Shader>(TargetShaderName);
+                if (shader == null) shader = _bundle.LoadAsset<Shader>("Assets/Shaders/TSDynamicFoV.shader");
+                if (shader == null)
                 {
                     var all = _bundle.LoadAllAssets<Shader>();
-                    if (all != null) s2 = Array.Find(all, s => s != null && s.name == TargetShaderName);
+                    if (all != null) shader = Array.Find(all, s => s != null && s.name == TargetShaderName);
                 }
                 // The name check also covers a shader found by path, so a differently named shader
                 // at that path is rejected.
-                if (s2 == null || s2.name != TargetShaderName)
+                if (shader == null || shader.name != TargetShaderName)
                 {
                     StatusMessage = "Shader '" + TargetShaderName + "' not found inside AssetBundle";
                     logger?.LogError(StatusMessage);
                     return false;
                 }
 
-                FoVShader = s2;
-                IsSupported = s2.isSupported && s2.passCount >= 12;
+                FoVShader = shader;
+                IsSupported = shader.isSupported && shader.passCount >= 12;
                 if (!IsSupported)
                 {
-                    StatusMessage = "Shader '" + s2.name + "' is unsupported or lacks one of the 12 required passes";
+                    StatusMessage = "Shader '" + shader.name + "' is unsupported or lacks one of the 12 required passes";
                     logger?.LogError(StatusMessage);
                     return false;
                 }
-                StatusMessage = "OK (" + s2.name + ")";
-                logger?.LogInfo($"Loaded FoV shader '{s2.name}' from '{bundleResourceName}' ({bytes.Length} bytes).");
+                StatusMessage = "OK (" + shader.name + ")";
+                logger?.LogInfo($"Loaded FoV shader '{shader.name}' from '{bundleResourceName}' ({bytes.Length} bytes).");
                 return true;
             }
             catch (Exception ex)

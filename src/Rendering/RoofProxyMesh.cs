@@ -111,11 +111,11 @@ namespace TSDynamicFoV.Rendering
             // sides, using corners 0-3 (top) and 4-7 (bottom).
             var proxyTriangles = new[] { 0,1,2, 0,2,3, 4,6,5, 4,7,6, 0,4,5, 0,5,1, 1,5,6,
                 1,6,2, 2,6,7, 2,7,3, 3,7,4, 3,4,0 };
-            var proxyUv = new int[triangles.Length];
-            Array.Copy(proxyTriangles, proxyUv, proxyTriangles.Length);
+            var proxyIndices = new int[triangles.Length];
+            Array.Copy(proxyTriangles, proxyIndices, proxyTriangles.Length);
             var result = new Mesh();
             result.name = mesh.name + "_FoV"; result.hideFlags = HideFlags.HideAndDontSave;
-            result.vertices = points; result.triangles = proxyUv;
+            result.vertices = points; result.triangles = proxyIndices;
             // UploadMeshData(true) frees the CPU copy, so the returned mesh is no longer readable.
             result.RecalculateBounds(); result.UploadMeshData(true);
             return result;

@@ -1011,9 +1011,9 @@ namespace TSDynamicFoV.UI
             {
                 // Renames the active preset of the local library and keeps its three values.
                 var library = _presets.Local;
-                var current2 = library.Active;
+                var active = library.Active;
                 _editPresets.Invoke(library.EditActive(new ShadowPreset(
-                    name, current2.Darkness, current2.Desaturation, current2.CoolTint)));
+                    name, active.Darkness, active.Desaturation, active.CoolTint)));
             }
 
             // Saving and cancelling both close the editor and clear focus, so the text field stops
