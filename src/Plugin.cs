@@ -40,7 +40,7 @@ namespace TSDynamicFoV
         private readonly List<ResolvedVisionSource> _activeSources = new List<ResolvedVisionSource>(FoVLogic.MaxSupportedSources);
 
         private FoVSettings _settings;
-        private TSDynamicFoV.Config.PresetStore _presetStore;
+        private PresetStore _presetStore;
         private TSDynamicFoV.Net.PresetSession _presets;
         private TSDynamicFoV.Net.PresetPhotonSync _presetSync;
         private bool _presetsDirty;
@@ -96,7 +96,7 @@ namespace TSDynamicFoV
             // and FlushConfigToDisk performs the actual Config.Save.
             Config.SaveOnConfigSet = false;
             _settings = new FoVSettings(Config);
-            _presetStore = new TSDynamicFoV.Config.PresetStore(Config);
+            _presetStore = new PresetStore(Config);
             _presets = new TSDynamicFoV.Net.PresetSession(_presetStore.Load());
             Config.SettingChanged += OnConfigSettingChanged;
             // Saves once at startup, after FoVSettings and PresetStore have read the config.
@@ -353,7 +353,7 @@ namespace TSDynamicFoV
             _saveConfigAt = Time.unscaledTime + 0.4f;
         }
 
-        private void EditPresets(TSDynamicFoV.Presets.PresetLibrary library)
+        private void EditPresets(PresetLibrary library)
         {
             // Edit reports whether anything changed; the presets are written into the store only
             // at the next flush.

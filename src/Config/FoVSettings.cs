@@ -323,7 +323,7 @@ public sealed class FoVSettings
             // On later loads the capture range is kept at least as large as the vision range, e.g.
             // vision 45 and capture 20 give capture 45. The clamp holds the result inside 10 to
             // 60, so vision 4 gives 10.
-            CaptureRangeTiles.Value = UnityEngine.Mathf.Clamp(DefaultVisionRangeTiles.Value, 10f, 60f);
+            CaptureRangeTiles.Value = Mathf.Clamp(DefaultVisionRangeTiles.Value, 10f, 60f);
         }
 
         // Autosave is turned off so the temporary string bind, removal and rebind of the cubemap

@@ -84,7 +84,7 @@ namespace TSDynamicFoV.Net {
       if (_board == Guid.Empty || sender <= 0 || sender == _localActor) return;
       // Any room member may send a request, and the only effect is that a publisher resends its
       // snapshot.
-      if (PresetPacket.TryRead(bytes, _board, false, out uint requestUnused, out _)) { if (IsPublisher) _publish = true; return; }
+      if (PresetPacket.TryRead(bytes, _board, false, out _, out _)) { if (IsPublisher) _publish = true; return; }
       if (!_gmActors.Contains(sender)) return;
       // The lower actor ID wins: a local GM ignores snapshots from higher IDs, and a confirmed
       // publisher is replaced only by a GM whose ID is not higher.

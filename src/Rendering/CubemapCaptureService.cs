@@ -1076,16 +1076,15 @@ namespace TSDynamicFoV.Rendering
                 }
             }
 
-            int requestedCapacityForRetry = requestedCapacity;
             bool sameRequest = resolution == _requestedResolution &&
-                               requestedCapacityForRetry == _requestedCapacity;
+                               requestedCapacity == _requestedCapacity;
             double now = Time.unscaledTimeAsDouble;
             // An unchanged request that failed is retried at most once a second; a changed
             // resolution or capacity is tried at once.
             if (sameRequest && now < _nextAllocationAttempt) return false;
 
             _requestedResolution = resolution;
-            _requestedCapacity = requestedCapacityForRetry;
+            _requestedCapacity = requestedCapacity;
             _shrinkEligibleFrames = 0;
             // Do not reallocate on every repaint when memory is exhausted.
             _nextAllocationAttempt = now + 1.0;
@@ -1101,12 +1100,12 @@ namespace TSDynamicFoV.Rendering
                 if (candidate > maxCube) continue;
                 try
                 {
-                    if (TryCreateRenderTextures(candidate, requestedCapacityForRetry, needCoarseCube))
+                    if (TryCreateRenderTextures(candidate, requestedCapacity, needCoarseCube))
                     {
                         if (candidate < resolution)
                             logger?.LogWarning(
                                 $"FoV cubemap: {candidate} instead of {resolution} " +
-                                $"for {requestedCapacityForRetry} sources.");
+                                $"for {requestedCapacity} sources.");
                         return true;
                     }
                 }
@@ -1123,7 +1122,7 @@ namespace TSDynamicFoV.Rendering
             // of the same request do not flood the log.
             if (!sameRequest)
                 logger?.LogWarning(
-                    $"Could not allocate a FoV cubemap for {requestedCapacityForRetry} " +
+                    $"Could not allocate a FoV cubemap for {requestedCapacity} " +
                     $"sources at {resolution} or below.");
             return false;
         }

@@ -34,7 +34,7 @@ namespace TSDynamicFoV.Rendering
         readonly CommandBuffer[] _faces = new CommandBuffer[6];
         readonly CommandBuffer _floor = new CommandBuffer { name = "FoV capture floor" };
         readonly MaterialPropertyBlock _properties = new MaterialPropertyBlock();
-        public bool UsesCamera { get; } = SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Direct3D11;
+        public bool UsesCamera { get; } = SystemInfo.graphicsDeviceType != GraphicsDeviceType.Direct3D11;
 
         public CubemapFaceCommands()
         {

@@ -108,7 +108,7 @@ namespace TSDynamicFoV.Rendering
                 var live = livePositions?[i] ?? position;
                 // With the same id, the live position is compared with last frame's live position;
                 // a new id compares it with itself, so only the stored position adds motion.
-                var predictedMotion = _sourceIds[i] == (ids?[i] ?? null) ? _sourceLivePositions[i] : live;
+                var predictedMotion = _sourceIds[i] == ids?[i] ? _sourceLivePositions[i] : live;
                 var id = ids?[i];
                 invalidate |= _sourceIds[i] != id || oldPosition.w != position.w || _sourceParams[i] != parameters[i];
                 // Motion is the largest xyz distance over all sources, for example (0.3, 0.4, 0)

@@ -156,8 +156,7 @@ namespace TSDynamicFoV.Rendering
             var quality = settings.PcfQualityMode.Value;
             bool pcss = quality == PcfQuality.Pcss;
             // Half-resolution PCSS drives both the shadow mask size and the motion history.
-            bool halfResolutionRequested = pcss && settings.PcssResolution.Value == PcssRenderResolution.Half && SupportsHalfResolution;
-            bool halfResolution = halfResolutionRequested;
+            bool halfResolution = pcss && settings.PcssResolution.Value == PcssRenderResolution.Half && SupportsHalfResolution;
             // The direct path multiplies the already-composed scene, avoiding a full-resolution
             // shadow texture plus composite.
             var size = new Vector2Int(Math.Max(1, camera.scaledPixelWidth), Math.Max(1, camera.scaledPixelHeight));
@@ -182,9 +181,8 @@ namespace TSDynamicFoV.Rendering
 
             // The fade and composition both need the current camera-depth value. Request it only while the
             // FoV pass is actually active; this avoids an unnecessary depth prepass on ordinary game scenes.
-            int depthMode = (int)camera.depthTextureMode;
-            if ((depthMode & (int)DepthTextureMode.Depth) == 0)
-                camera.depthTextureMode = (DepthTextureMode)(depthMode | (int)DepthTextureMode.Depth);
+            if ((camera.depthTextureMode & DepthTextureMode.Depth) == 0)
+                camera.depthTextureMode |= DepthTextureMode.Depth;
 
             if (_lastFrameSize != size)
             {
@@ -305,8 +303,7 @@ namespace TSDynamicFoV.Rendering
             // With a mask this is (w, h, 1/w, 1/h); without one it is zero.
             _material.SetVector(MaskSizeId, usesMask ? new Vector4(maskSize.x, maskSize.y, 1f/maskSize.x,1f/maskSize.y) : Vector4.zero);
             RecordCommandBuffer(camera.allowHDR);
-            int depthMode = (int)camera.depthTextureMode;
-            if ((depthMode & (int)DepthTextureMode.Depth) == 0) { camera.depthTextureMode = (DepthTextureMode)(depthMode | (int)DepthTextureMode.Depth); }
+            if ((camera.depthTextureMode & DepthTextureMode.Depth) == 0) { camera.depthTextureMode |= DepthTextureMode.Depth; }
             camera.AddCommandBuffer(CameraEvent.BeforeImageEffects, _cmdBuffer);
             _attachedCamera = camera;
             _lastCameraHdr = camera.allowHDR;

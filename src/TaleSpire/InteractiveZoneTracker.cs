@@ -153,8 +153,8 @@ namespace TSDynamicFoV.TaleSpire
                     continue;
 
                 intersects = true;
-                if ( ActiveZones[i].TriggerId > maxTriggerId )
-                    maxTriggerId = ActiveZones[i].TriggerId;
+                if ( zone.TriggerId > maxTriggerId )
+                    maxTriggerId = zone.TriggerId;
             }
             return intersects;
         }

@@ -215,8 +215,8 @@ namespace TSDynamicFoV.UI
         /// Factory values for right-click resets, indexed by the selected slot, so a reset restores
         /// that slot's own defaults.
         /// </summary>
-        private static readonly TSDynamicFoV.Presets.PresetLibrary DefaultPresets =
-            TSDynamicFoV.Presets.PresetLibrary.Defaults();
+        private static readonly PresetLibrary DefaultPresets =
+            PresetLibrary.Defaults();
 
         /// <summary>
         /// Builds the strings "0 %" through "100 %", so a slider value label is an array lookup by
@@ -754,10 +754,9 @@ namespace TSDynamicFoV.UI
                     : (enabled ? "FoV: ON" + suffix : "FoV: OFF" + suffix);
             }
 
-            var toggleLabel = _cachedToggleText;
             // The highlighted style marks the enabled state, and a click writes the inverted value
             // back to the config entry.
-            if (GUILayout.Button(toggleLabel, enabled ? _activeButtonStyle : _buttonStyle, OptH28))
+            if (GUILayout.Button(_cachedToggleText, enabled ? _activeButtonStyle : _buttonStyle, OptH28))
             {
                 _settings.Enabled.Value = !enabled;
             }
